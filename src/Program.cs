@@ -76,7 +76,7 @@ class Program
         }
     }
 
-    private sealed class WriteLog
+    internal sealed class WriteLog
     {
         public string? LogFilePath;
         public string? FormatData;
@@ -320,7 +320,7 @@ class Program
         return "127.0.0.1";
     }
 
-    static string GetSubnet(string ipAddress)
+    internal static string GetSubnet(string ipAddress)
     {
         int[] ipParts = ipAddress.Split('.').Select(int.Parse).ToArray();
         if (ipParts.Length != 4)
