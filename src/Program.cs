@@ -165,7 +165,9 @@ class Program
                         long? totalBytes = response.Content.Headers.ContentLength;
                         bool isKnownSize = totalBytes != null && totalBytes != -1;
 
-                        await using (FileStream fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None))
+                        // Scarica in un file temporaneo, rinominato solo a download completato
+                        string partialPath = destinationPath + ".part";
+                        await using (FileStream fileStream = new FileStream(partialPath, FileMode.Create, FileAccess.Write, FileShare.None))
                         await using (Stream contentStream = await response.Content.ReadAsStreamAsync())
                         {
                             byte[] buffer = new byte[8192]; // Buffer da 8 KB
@@ -190,9 +192,10 @@ class Program
 
                             Console.WriteLine(""); // Nuova riga dopo il completamento
                             Console.WriteLine(""); // Spazio dopo il download
-
-                            WriteLogMessage(functionName, $"File scaricato correttamente in: {destinationPath}");
                         }
+
+                        File.Move(partialPath, destinationPath, true);
+                        WriteLogMessage(functionName, $"File scaricato correttamente in: {destinationPath}");
                     }
                 }
                 catch (Exception ex)

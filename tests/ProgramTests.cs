@@ -24,7 +24,7 @@ public sealed class ProgramTests : IDisposable
 
     private string Log => File.ReadAllText(Path.Combine(tempDir, "Installa Servizi.log"));
 
-    // Piccolo server HTTP su 127.0.0.1: "/file" restituisce il contenuto, ogni altro percorso 404
+    // Piccolo server HTTP su 127.0.0.1: "/file" restituisce il contenuto, "/interrotto" ne invia metà e chiude la connessione, ogni altro percorso 404
     private static (HttpListener listener, string url, Func<int> richieste) AvviaServer(byte[] contenuto)
     {
         TcpListener libera = new TcpListener(IPAddress.Loopback, 0);
@@ -48,6 +48,13 @@ public sealed class ProgramTests : IDisposable
                     ctx.Response.ContentLength64 = contenuto.Length;
                     await ctx.Response.OutputStream.WriteAsync(contenuto);
                 }
+                else if (ctx.Request.Url.AbsolutePath == "/interrotto")
+                {
+                    ctx.Response.ContentLength64 = contenuto.Length;
+                    await ctx.Response.OutputStream.WriteAsync(contenuto.AsMemory(0, contenuto.Length / 2));
+                    ctx.Response.Abort();
+                    continue;
+                }
                 else
                 {
                     ctx.Response.StatusCode = 404;
@@ -67,13 +74,17 @@ public sealed class ProgramTests : IDisposable
         {
             string destinazione = Path.Combine(tempDir, "setup.exe");
 
+            // Un download interrotto non deve lasciare un file che poi verrebbe saltato
+            await wlg.DownloadFile(url + "interrotto", destinazione);
+            Assert.False(File.Exists(destinazione));
+
             await wlg.DownloadFile(url + "file", destinazione);
             Assert.Equal(contenuto, File.ReadAllBytes(destinazione));
             Assert.Contains(new string('█', 40), console.ToString());
             Assert.Contains("File scaricato correttamente", Log);
 
             await wlg.DownloadFile(url + "file", destinazione);
-            Assert.Equal(1, richieste());
+            Assert.Equal(2, richieste());
             Assert.Contains("Download saltato", Log);
         }
     }
